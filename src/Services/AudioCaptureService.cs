@@ -22,7 +22,7 @@ public sealed class AudioCaptureService : IDisposable
     {
         Stop();
         using var enumerator = new MMDeviceEnumerator();
-        if (kind == AudioInputKind.Desktop)
+        if (kind == AudioInputKind.ComputerAudio)
         {
             var device = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
             ActiveDeviceName = device.FriendlyName;

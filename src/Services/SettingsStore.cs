@@ -33,6 +33,7 @@ public sealed class SettingsStore : IUsageStore
     public bool Unlocked { get => _data.Unlocked; private set { _data.Unlocked = value; Save(); } }
     public double FontSize { get => _data.FontSize; set { _data.FontSize = value; Save(); } }
     public bool ShowOriginal { get => _data.ShowOriginal; set { _data.ShowOriginal = value; Save(); } }
+    public string UiLanguage { get => _data.UiLanguage; set { _data.UiLanguage = value; Save(); } }
     public bool Activate(string code)
     {
         if (!LicenseService.VerifyActivationCode(code, out _)) return false;
