@@ -64,8 +64,10 @@ internal sealed class MainWindow : Window
     /// </summary>
     internal string Translate(string text)
     {
-        lock (_translator) return _translator.Translate(text, Languages.Sources[_source].Id, Languages.Targets[_target].Id);
+        lock (_translator) return _translator.Translate(text, SourceId, Languages.Targets[_target].Id);
     }
+
+    internal string SourceId => Languages.Sources[_source].Id;
 
     private void ApplyUiLanguage() => _strings.Language = Enum.TryParse<UiLanguage>(_settings.UiLanguage, out var ui) ? ui : Languages.DetectUiLanguage();
 
@@ -80,7 +82,7 @@ internal sealed class MainWindow : Window
         AddLabel("PlayTo"); AddPick(_devices.Select(x => x.Name), _playTo, i => _playTo = i);
         AddButton(_session is null ? "Start" : "Stop", StartOrStop);
         AddButton("Models", () => new ModelManagerWindow(_models) { Owner = this }.ShowDialog());
-        AddButton("Screen", () => { });
+        AddButton("Screen", () => new ScreenTranslateWindow(this, _strings).Show());
         AddButton("Unlock", ShowUnlock);
         var original = new CheckBox { Content = _strings["Original"], IsChecked = _settings.ShowOriginal, Foreground = Brushes.White, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 8) };
         original.Click += (_, _) => { _settings.ShowOriginal = original.IsChecked == true; RenderCaptions(); };
