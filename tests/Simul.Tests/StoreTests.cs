@@ -15,7 +15,7 @@ public class StoreTests
 
     private static SettingsStore FreshStore()
     {
-        File.Delete(SettingsPath);
+        if (File.Exists(SettingsPath)) File.Delete(SettingsPath);
         return new SettingsStore();
     }
 
