@@ -15,8 +15,9 @@ public static class App
     {
         if (args.Contains("--self-test"))
         {
-            // A GUI-subsystem process has no console of its own, so the report joins the caller's.
-            AttachConsole(-1);
+            // A GUI-subsystem process started from a console gets no standard output unless it is
+            // redirected, so the report then joins the caller's console.
+            if (GetStdHandle(-11) == IntPtr.Zero) AttachConsole(-1);
             Console.WriteLine(SelfTestRunner.RunJson());
             return SelfTestRunner.AllPassed ? 0 : 1;
         }
@@ -24,4 +25,5 @@ public static class App
     }
 
     [DllImport("kernel32.dll")] private static extern bool AttachConsole(int processId);
+    [DllImport("kernel32.dll")] private static extern IntPtr GetStdHandle(int standardHandle);
 }

@@ -38,7 +38,8 @@ public sealed class SpeechRecognitionService : IDisposable
 
     public void Dispose()
     {
-        _processor?.Dispose();
+        // Dispose throws while a chunk is being processed; DisposeAsync waits for it to end.
+        _processor?.DisposeAsync().AsTask().GetAwaiter().GetResult();
         _factory?.Dispose();
     }
 }
