@@ -53,8 +53,8 @@ internal sealed class MainWindow : Window
         Content = root;
         _capture.PcmChunkReady += (_, chunk) => _chunks?.Writer.TryWrite(chunk);
         _capture.CaptureFailed += (_, ex) => Dispatcher.BeginInvoke(() => { Stop(); ShowError(ex.Message); });
-        _timer.Tick += (_, _) => { _meter.Checkpoint(); if (!_meter.CanStart(_settings.Unlocked)) Stop(); UpdateStatus(); };
-        Closed += (_, _) => { Stop(); _meter.End(); _capture.Dispose(); _speech.Dispose(); _recognizer.Dispose(); _translator.Dispose(); };
+        _timer.Tick += (_, _) => { _meter.Checkpoint(); if (!_meter.CanStart(_settings.Unlocked)) Stop(); else UpdateStatus(); };
+        Closed += (_, _) => { Stop(); _capture.Dispose(); _speech.Dispose(); _recognizer.Dispose(); _translator.Dispose(); };
         Render(); RenderCaptions(); UpdateStatus();
     }
 
@@ -142,7 +142,7 @@ internal sealed class MainWindow : Window
         try
         {
             var target = Languages.Targets[_target];
-            var text = await _recognizer.RecognizeAsync(chunk, Languages.Sources[_source].Id, token);
+            var text = await _recognizer.RecognizeAsync(chunk, SourceId, token);
             if (string.IsNullOrWhiteSpace(text)) return;
             var translation = Translate(text);
             await Dispatcher.InvokeAsync(() => { _lines.Add(new CaptionLine(text, translation, DateTimeOffset.Now)); RenderCaptions(); });
