@@ -46,6 +46,6 @@ public static class SelfTestRunner
         result["model_catalog"]=new{passed=models,models=ModelManager.Catalog.Count,artifacts=ModelManager.Catalog.Sum(x=>x.Artifacts.Count),productNamesClean=models};
         // A check object without a "passed" property counts as failed.
         AllPassed=result.Values.All(value=>(bool)(value.GetType().GetProperty("passed")?.GetValue(value)??false));
-        return JsonSerializer.Serialize(new{app="Simul",version="1.1.0",passed=AllPassed,checks=result},new JsonSerializerOptions{WriteIndented=true});
+        return JsonSerializer.Serialize(new{app="Simul",version="1.1.0",passed=AllPassed,checks=result},new JsonSerializerOptions{WriteIndented=true,IncludeFields=true});
     }
 }

@@ -12,5 +12,8 @@ public class SelfTestTests
         var failed = report.RootElement.GetProperty("checks").EnumerateObject().Where(c => !c.Value.GetProperty("passed").GetBoolean()).Select(c => c.Name);
         Assert.Empty(failed);
         Assert.True(SelfTestRunner.AllPassed);
+        var rules = report.RootElement.GetProperty("checks").GetProperty("cantonese_to_mandarin").GetProperty("rules").EnumerateObject().Select(r => r.Value.GetInt32()).ToList();
+        Assert.Equal(3, rules.Count);
+        Assert.All(rules, count => Assert.True(count > 0));
     }
 }

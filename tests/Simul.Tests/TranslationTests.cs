@@ -30,6 +30,13 @@ public class TranslationTests
     }
 
     [Fact]
+    public void SimplifiedToTraditionalKeepsEachCharacterBesideItsOwnForm()
+    {
+        using var service = ServiceWith();
+        Assert.Equal("門口的長龍問題很難，風馬牛魚鳥飛", service.Translate("门口的长龙问题很难，风马牛鱼鸟飞", "zh-CN", "zh-Hant"));
+    }
+
+    [Fact]
     public void PairWithoutEnglishGoesThroughTwoPacks()
     {
         using var service = ServiceWith("translate-mul-en", "translate-en-fr");
