@@ -9,10 +9,11 @@ public class SelfTestTests
     public void EveryCheckPasses()
     {
         using var report = JsonDocument.Parse(SelfTestRunner.RunJson());
-        var failed = report.RootElement.GetProperty("checks").EnumerateObject().Where(c => !c.Value.GetProperty("passed").GetBoolean()).Select(c => c.Name);
+        var checks = report.RootElement.GetProperty("checks");
+        var failed = checks.EnumerateObject().Where(c => !c.Value.GetProperty("passed").GetBoolean()).Select(c => c.Name);
         Assert.Empty(failed);
         Assert.True(SelfTestRunner.AllPassed);
-        var rules = report.RootElement.GetProperty("checks").GetProperty("cantonese_to_mandarin").GetProperty("rules").EnumerateObject().Select(r => r.Value.GetInt32()).ToList();
+        var rules = checks.GetProperty("cantonese_to_mandarin").GetProperty("rules").EnumerateObject().Select(r => r.Value.GetInt32()).ToList();
         Assert.Equal(3, rules.Count);
         Assert.All(rules, count => Assert.True(count > 0));
     }
