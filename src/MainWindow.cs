@@ -108,7 +108,7 @@ internal sealed class MainWindow : Window
         _bar.Children.Add(box);
     }
 
-    private void AddButton(string key, Action click, Panel? panel = null)
+    internal void AddButton(string key, Action click, Panel? panel = null)
     {
         var button = new Button { Content = _strings[key], Padding = new Thickness(12, 4, 12, 4), Margin = new Thickness(0, 0, 8, 8) };
         button.Click += (_, _) => click();

@@ -26,23 +26,16 @@ internal sealed class ScreenTranslateWindow : Window
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         Background = new SolidColorBrush(Color.FromRgb(5, 8, 15));
         var buttons = new StackPanel { Orientation = Orientation.Horizontal };
-        buttons.Children.Add(MakeButton(strings["Capture"], async () => { if (await _screen.CaptureRegionAsync(this) is { } path) await ShowAsync(path); }));
-        buttons.Children.Add(MakeButton(strings["ChooseImage"], async () =>
+        main.AddButton("Capture", async () => { if (await _screen.CaptureRegionAsync(this) is { } path) await ShowAsync(path); }, buttons);
+        main.AddButton("ChooseImage", async () =>
         {
             var dialog = new OpenFileDialog { Filter = "Images|*.png;*.jpg;*.jpeg;*.bmp;*.gif;*.tif;*.tiff" };
             if (dialog.ShowDialog(this) == true) await ShowAsync(dialog.FileName);
-        }));
-        buttons.Children.Add(MakeButton(strings["Close"], () => { Close(); return Task.CompletedTask; }));
+        }, buttons);
+        main.AddButton("Close", Close, buttons);
         var list = new StackPanel { Margin = new Thickness(24) };
         list.Children.Add(buttons); list.Children.Add(_original); list.Children.Add(_translation);
         Content = new ScrollViewer { Content = list, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
-    }
-
-    private static Button MakeButton(string text, Func<Task> click)
-    {
-        var button = new Button { Content = text, Padding = new Thickness(12, 4, 12, 4), Margin = new Thickness(0, 0, 8, 0) };
-        button.Click += async (_, _) => await click();
-        return button;
     }
 
     private async Task ShowAsync(string imagePath)
