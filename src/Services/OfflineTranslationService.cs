@@ -153,12 +153,14 @@ public sealed class OfflineTranslationService : IDisposable
 
         public NeuralTranslator(string root)
         {
-            _encoder = new InferenceSession(Path.Combine(root, "onnx", "encoder_model_quantized.onnx"));
-            _decoder = new InferenceSession(Path.Combine(root, "onnx", "decoder_model_quantized.onnx"));
+            // The tokenizer and config are read before the sessions open, so a bad file throws
+            // before any native session exists to leak.
             _tokenizer = new UnigramTokenizer(Path.Combine(root, "tokenizer.json"));
             using var cfg = JsonDocument.Parse(File.ReadAllText(Path.Combine(root, "config.json")));
             _decoderStart = cfg.RootElement.GetProperty("decoder_start_token_id").GetInt64();
             _eos = cfg.RootElement.GetProperty("eos_token_id").GetInt64();
+            _encoder = new InferenceSession(Path.Combine(root, "onnx", "encoder_model_quantized.onnx"));
+            _decoder = new InferenceSession(Path.Combine(root, "onnx", "decoder_model_quantized.onnx"));
         }
         public string Translate(string text)
         {

@@ -27,7 +27,8 @@ public sealed class SpeechOutputService : IDisposable
                 // Rewinding is needed so WaveFileReader reads the header from the start.
                 synth.SetOutputToWaveStream(mem); synth.Speak(text); mem.Position = 0;
                 using var reader = new WaveFileReader(mem);
-                using var output = new WasapiOut(ResolveDevice(deviceId), AudioClientShareMode.Shared, false, 80);
+                using var device = ResolveDevice(deviceId);
+                using var output = new WasapiOut(device, AudioClientShareMode.Shared, false, 80);
                 output.Init(reader); output.Play();
                 // Cancellation throws out of this loop, and disposing the output stops playback.
                 while (output.PlaybackState == PlaybackState.Playing) { ct.ThrowIfCancellationRequested(); Thread.Sleep(40); }
@@ -37,7 +38,7 @@ public sealed class SpeechOutputService : IDisposable
     }
     private static MMDevice ResolveDevice(string id)
     {
-        var e = new MMDeviceEnumerator();
+        using var e = new MMDeviceEnumerator();
         // An empty or unresolvable id falls back to the default multimedia render device.
         if (!string.IsNullOrWhiteSpace(id)) { try { return e.GetDevice(id); } catch { } }
         return e.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
