@@ -25,7 +25,7 @@ public sealed class UsageMeter
     /// twice.
     /// </summary>
     public void Checkpoint()
-    {if(_startedAt is not{} started)return;var now=_clock();_store.Day=DayKey(now);_store.Seconds=SavedToday(now)+RunningSeconds(now);_startedAt=now;}
+    {if(!_startedAt.HasValue)return;var now=_clock();_store.Day=DayKey(now);_store.Seconds=SavedToday(now)+RunningSeconds(now);_startedAt=now;}
     public void End(){Checkpoint();_startedAt=null;}
     /// <summary>
     /// A total stored under another day counts as zero, which resets the allowance; negative totals
